@@ -1,0 +1,9 @@
+namespace DominationLicenseUpdater
+{
+    public class ConnectionInfo
+    {
+        public string Host { get; set; }
+        public ushort Port { get; set; }
+        public string Password { get; set; }
+    }
+}

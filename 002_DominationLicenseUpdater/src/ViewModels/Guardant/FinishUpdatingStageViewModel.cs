@@ -1,0 +1,90 @@
+using Avalonia.Collections;
+using Avalonia.Data;
+using NetVideo.Analytics.SDK;
+using NetVideo.Guardant.Domain;
+using ReactiveUI;
+using System;
+using System.Threading.Tasks;
+using GuardantShared;
+
+namespace DominationLicenseUpdater.ViewModels.Guardant
+{
+    /// <summary>
+    /// Final stage that writes the answer to the key in the background as soon as it is created.
+    /// Next returns null, and the wizard closes the app.
+    /// </summary>
+    class FinishUpdatingStageViewModel : Infrastructure.StageViewModel
+    {
+
+        public DongleInfo DongleInfo { get; }
+
+        string _resultText = "";
+        public string ResultText
+        {
+            get => _resultText;
+            private set => this.RaiseAndSetIfChanged(ref _resultText, value);
+        }
+
+        private bool _isUpdating = false;
+        public bool IsUpdating
+        {
+            get => _isUpdating;
+            private set => this.RaiseAndSetIfChanged(ref _isUpdating, value);
+        }
+
+        private string _errorText = "";
+        public string ErrorText
+        {
+            get => _errorText;
+            private set => this.RaiseAndSetIfChanged(ref _errorText, value);
+        }
+
+        public override bool CanNext { get; set; } = true;
+
+        public override bool CanPrev { get; set; } = true;
+
+        public override Infrastructure.IStage Next()
+        {
+            return null;
+        }
+
+        public FinishUpdatingStageViewModel(Infrastructure.IStage prevStage, string answerText, DongleInfo dongleInfo) : base(prevStage)
+        {
+            this.DongleInfo = dongleInfo;
+            NextIsCloseApp = true;
+
+            // Runs off the UI thread so the window stays responsive while the key is written. The
+            // constructor returns before the outcome is known.
+            Task.Run(() => UpdateAsync(answerText));
+        }
+
+        public void UpdateAsync(string answerText)
+        {
+            IsUpdating = true;
+            try
+            {
+                // A decode error here still ends up in ErrorText through the catch below.
+                var updatedU8s = Convert.FromBase64String(answerText);
+                string errorMessage;
+                // The program number is cast to byte first, so only its low 8 bits reach the call.
+                var status = GuardantUpdate.Instance.TryApplyAnswer((uint)(byte)DongleInfo.ProgramNumber, DongleInfo.Id.InternalId, updatedU8s, "<GUARDANT_PUBLIC_CODE>", "<GUARDANT_PRIVATE_CODE>", out errorMessage);
+                if (status)
+                {
+                    ResultText = "Ключ успешно обновлен.";
+                    // After a successful write, going back is disabled so the same answer cannot
+                    // be applied again.
+                    CanPrev = false;
+                }
+                else
+                {
+                    ErrorText = errorMessage;
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorText = ex.Message;
+            }
+            IsUpdating = false;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Linq;
+using NetVideo.Guardant.Domain;
+
+namespace DominationLicenseUpdater.ViewModels.Guardant.LicenseDataViewModels;
+
+internal class MiddlewareLicenseDataViewModel : LicenseDataViewModel
+{
+    private static ProgramNumber ProgramNumber => ProgramNumber.Middle;
+
+    public FirmwareData Licenses { get; }
+
+    public MiddlewareLicenseDataViewModel(DongleId dongleId, FirmwareData licenses) : base(dongleId.ToString(), "Лицензии интеграционной платформы")
+    {
+        Licenses = licenses;
+        // Rows are ordered by feature key. Values are shown via ToString, not through
+        // GetValueDescription.
+        foreach (var licensesLicense in Licenses.Licenses.OrderBy(x => x.Key))
+        {
+            var value = licensesLicense.Value;
+            var description = DescriptionResources.GetDescription(ProgramNumber, licensesLicense.Key);
+            var bitmap = ImagesResources.GetImage(ProgramNumber, licensesLicense.Key);
+            AvailableFeatures.Add(new FeatureViewModel(bitmap, description, value.ToString()));
+        }
+    }
+}

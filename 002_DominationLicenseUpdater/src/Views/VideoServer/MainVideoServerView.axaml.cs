@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+
+namespace DominationLicenseUpdater.Views.VideoServer;
+
+public partial class MainVideoServerView : UserControl
+{
+    public MainVideoServerView()
+    {
+        // Loads the AXAML layout; its compiled bindings expect a MainVideoServerViewModel
+        // DataContext.
+        InitializeComponent();
+    }
+}
