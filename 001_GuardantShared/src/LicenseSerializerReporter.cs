@@ -1,5 +1,5 @@
 using System.Text;
-using TelreRex.Guardant.Domain;
+using NetVideo.Guardant.Domain;
 
 namespace GuardantShared;
 
