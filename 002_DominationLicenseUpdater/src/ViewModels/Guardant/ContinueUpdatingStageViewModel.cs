@@ -82,7 +82,7 @@ namespace DominationLicenseUpdater.ViewModels.Guardant
         /// </summary>
         async private void OnGetFromClipboardCommandExecuted()
         {
-            ResultText = await Application.Current.Clipboard.GetTextAsync();
+            ResultText = await Clipboard.GetTextAsync();
         }
 
         //Выбрать из файла и получить текст из файла
@@ -102,7 +102,7 @@ namespace DominationLicenseUpdater.ViewModels.Guardant
                 openFileDialog.AllowMultiple = false;
                 List<FileDialogFilter> f = new List<FileDialogFilter>();
                 var filterXML = new FileDialogFilter();
-                filterXML.Extensions.Add("json");
+                filterXML.Extensions.Add(FileExtension);
                 filterXML.Name = "Json files";
                 f.Add(filterXML);
                 openFileDialog.Directory = folder;
@@ -143,6 +143,8 @@ namespace DominationLicenseUpdater.ViewModels.Guardant
                 this.ErrorText = ex.ToString();
             }
         }
+
+        protected virtual string FileExtension => "json";
 
         private async void ShowMessage(string message)
         {

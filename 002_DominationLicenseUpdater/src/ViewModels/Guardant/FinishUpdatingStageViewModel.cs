@@ -53,27 +53,28 @@ namespace DominationLicenseUpdater.ViewModels.Guardant
             this.DongleInfo = dongleInfo;
             NextIsCloseApp = true;
 
-            // Runs off the UI thread so the window stays responsive while the key is written. The
-            // constructor returns before the outcome is known.
-            Task.Run(() => UpdateAsync(answerText));
+            // The key is written off the UI thread so the window stays responsive. The constructor
+            // returns before the outcome is known.
+            UpdateAsync(answerText);
         }
 
-        public void UpdateAsync(string answerText)
+        public async void UpdateAsync(string answerText)
         {
             IsUpdating = true;
             try
             {
                 // A decode error here still ends up in ErrorText through the catch below.
                 var updatedU8s = Convert.FromBase64String(answerText);
-                string errorMessage;
+                string errorMessage = "";
                 // The program number is cast to byte first, so only its low 8 bits reach the call.
-                var status = GuardantUpdate.Instance.TryApplyAnswer((uint)(byte)DongleInfo.ProgramNumber, DongleInfo.Id.InternalId, updatedU8s, "<GUARDANT_PUBLIC_CODE>", "<GUARDANT_PRIVATE_CODE>", out errorMessage);
+                var status = await Task.Run(() => GuardantUpdate.Instance.TryApplyAnswer((uint)(byte)DongleInfo.ProgramNumber, DongleInfo.Id.InternalId, updatedU8s, DongleAccessCodes.PublicCode, DongleAccessCodes.PrivateReadCode, out errorMessage));
                 if (status)
                 {
                     ResultText = "Ключ успешно обновлен.";
                     // After a successful write, going back is disabled so the same answer cannot
                     // be applied again.
                     CanPrev = false;
+                    this.RaisePropertyChanged(nameof(CanPrev));
                 }
                 else
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Avalonia.Threading;
 using DominationLicenseUpdater.ViewModels.Guardant.LicenseDataViewModels;
 using GuardantShared;
 using NetVideo.Analytics.SDK;
@@ -55,7 +56,7 @@ class GuardantInfoViewModel : ViewModelBase
     {
         Task.Run(() =>
         {
-            // The read takes these by ref. Decoding still uses the DongleNumber and DongleId
+            // The read takes the ID and number by ref. Decoding still uses the DongleNumber and DongleId
             // properties, not whatever the read writes back.
             byte dongleNumber = (byte)DongleNumber;
             uint hid = DongleId.InternalId;
@@ -64,12 +65,12 @@ class GuardantInfoViewModel : ViewModelBase
             string error = string.Empty;
 
             if (GuardantUpdate.Instance.TryReadDataDongle(ref hid,
-                ref dongleNumber, ref algorithmVersion,
-                ref data,
-                ref error,
+                ref dongleNumber, out algorithmVersion,
+                out data,
+                out error,
                 2906))
             {
-                DeserializeData(DongleNumber, DongleId, algorithmVersion, data);
+                Dispatcher.UIThread.Post(() => DeserializeData(DongleNumber, DongleId, algorithmVersion, data));
             }
         });
     }

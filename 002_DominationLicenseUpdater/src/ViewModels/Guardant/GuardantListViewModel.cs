@@ -66,6 +66,7 @@ internal class GuardantListViewModel : StageViewModel
     public GuardantListViewModel(IStage prevStage) : base(prevStage)
     {
         ShowDongleInfo = false;
+        Searching = true;
         Dongles = [];
     }
 
@@ -75,8 +76,8 @@ internal class GuardantListViewModel : StageViewModel
         {
             Searching = true;
             // Cast<byte> unboxes each enum value, so it works only while DongleNumber's underlying
-            // type is byte. Otherwise it throws InvalidCastException.
-            var programNumbers = Enum.GetValues(typeof(DongleNumber)).Cast<byte>();
+            // type is byte. Otherwise it throws InvalidCastException. Distinct drops the aliases.
+            var programNumbers = Enum.GetValues(typeof(DongleNumber)).Cast<byte>().Distinct();
             List<GuardantInfoViewModel> newItems = [];
             foreach (var programNumber in programNumbers)
             {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
 using GuardantShared;
@@ -118,7 +119,7 @@ public static class ImagesResources
                 {
                     Figures = PathFigures.Parse("M425-373A125 125 90 00175-373 25 25 90 00225-373 75 75 90 11300-298 25 25 90 00275-273V-225A25 25 90 00325-223V-252.5A125 125 90 00425-373zM275-123A25 25 90 00325-123 25 25 90 00275-123")
                 },
-                Brush = new SolidColorBrush(0x3a8cf0)
+                Brush = new SolidColorBrush(0xFF3a8cf0)
             }
         };
         return defaultPath;

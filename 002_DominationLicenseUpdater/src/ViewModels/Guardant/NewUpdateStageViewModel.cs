@@ -53,7 +53,7 @@ internal class NewUpdateStageViewModel : StageViewModel
     private void OnCopyToClipboardCommandExecuted()
     {
         ErrorText = "";
-        Application.Current?.Clipboard?.SetTextAsync(ResultText);
+        Clipboard?.SetTextAsync(ResultText);
     }
         
     public ReactiveCommand<Unit, Unit> SaveToFileCommand { get; }
@@ -65,7 +65,7 @@ internal class NewUpdateStageViewModel : StageViewModel
         // Falls back to "dongle" until a request has been serialised and _keyId set.
         dialog.InitialFileName = _keyId.HasValue ? $"{_keyId}" : "dongle";
         dialog.DefaultExtension = "json";
-        dialog.Directory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        dialog.Directory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
         dialog.Filters = [new() { Extensions = { "json" }, Name = "Json files" }];
         // The dialog is shown only under the classic desktop lifetime. Otherwise saving does
         // nothing.
@@ -107,16 +107,19 @@ internal class NewUpdateStageViewModel : StageViewModel
         Task.Run(() =>
             {
                 var result = GuardantUpdate.Instance.TryGenerateQuestion((byte)DongleInfo.ProgramNumber, DongleInfo.Id.InternalId, out var question, out var dongleId, out var enduserPublicCode,
-                    "PLACEHOLDER_CODE_1",
-                    "PLACEHOLDER_CODE_2",
+                    DongleAccessCodes.PublicCode,
+                    DongleAccessCodes.PrivateReadCode,
                     out var hash, out var lastError);
                 // The key ID returned must equal the requested one. Otherwise the request is
                 // rejected, whatever result says.
                 if (DongleInfo.Id.InternalId != dongleId)
                 {
-                    ErrorText = $"Не удалось создать запрос для ключа с ID = {DongleInfo.Id}";
-                    CanNext = false;
-                    IsUpdating = false;
+                    _dispatcher.InvokeAsync(() =>
+                    {
+                        ErrorText = $"Не удалось создать запрос для ключа с ID = {DongleInfo.Id}";
+                        CanNext = false;
+                        IsUpdating = false;
+                    });
                     return;
                 }
                 _dispatcher.InvokeAsync(() =>

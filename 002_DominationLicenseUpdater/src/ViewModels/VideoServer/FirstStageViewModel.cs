@@ -25,7 +25,7 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
         private string _password;
         private ConnectionInfo _connectionInfo;
         private string _selectedServer;
-        private int _selectedServerInServers;
+        private int _selectedServerInServers = -1;
 
         private bool _isPopupOpened;
         private string _errorMessage;

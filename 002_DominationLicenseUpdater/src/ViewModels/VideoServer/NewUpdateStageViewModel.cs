@@ -69,7 +69,7 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
         /// </summary>
         private async void SaveLicenseToFile(string text)
         {
-            var folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            var folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
             // GetFolderPath returns an empty string when the folder is not available on this
             // platform.
             if (string.IsNullOrEmpty(folder))
@@ -118,7 +118,7 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
                         File.WriteAllText(result, text);
                         // This runs only after a successful write, so the file manager is pointed
                         // at a file that exists.
-                        OpenFolder(result);
+                        await OpenFolder(result);
                     }
                     catch (Exception ex)
                     {
@@ -134,7 +134,7 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
         /// the containing folder when the D-Bus call fails. On any other platform it opens the
         /// folder directly.
         /// </summary>
-        private async void OpenFolder(string path)
+        private async System.Threading.Tasks.Task OpenFolder(string path)
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
@@ -195,7 +195,7 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
         {
             try
             {
-                Application.Current?.Clipboard?.SetTextAsync(text);
+                Clipboard?.SetTextAsync(text);
             }
             catch (Exception ex)
             {

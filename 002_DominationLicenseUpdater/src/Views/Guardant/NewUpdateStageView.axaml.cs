@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace DominationLicenseUpdater.Views.Guardant;
+
+public partial class NewUpdateStageView : UserControl
+{
+    public NewUpdateStageView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace DominationLicenseUpdater.Views.VideoServer;
+
+public partial class FirstVideoServerView : UserControl
+{
+    public FirstVideoServerView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,103 @@
+namespace NetVideo.Analytics.SDK;
+
+/// <summary>
+/// The analytics detectors. Values 20 and 51 to 53 name no detector.
+/// </summary>
+public enum AnalyticsDetectorType
+{
+    FaceDetector = 1,
+    PresenceTimerDetector,
+    MotionAreaDetector,
+    LicensePlateDetector,
+    LineCounterDetector,
+    ObjectTracker,
+    PlateFinder,
+    FaceRecognition,
+    SceneDescriptor,
+    ObjectClassifier,
+    LoiteringDetector,
+    SceneAlarmDetector,
+    CatchDetector,
+    QueueResidenceDetector,
+    QueueCarServiceDetector,
+    OccupancyDetector,
+    FenceDetector,
+    NumberFinder,
+    ActionDetector,
+    DensityRoadDetector = 21,
+    PlateWithCarsFinder,
+    HumanDetector,
+    LicensePlateColorDetector,
+    FaceClassifier,
+    LicensePlateContainsWordsDetector,
+    BarrierDetector,
+    TrafficControllerDetector,
+    ObjectClassifierArea,
+    ManualCounterDetector,
+    HumanHeadDetector,
+    HumanTrackerDetector,
+    SceneMotionStabilizerDetector,
+    ServiceAreaCounterDetector,
+    BarrierGateDetector,
+    BarrierGateWithTwoCamsDetector,
+    CrowdDetector,
+    FaceMaskDetector,
+    ObjectTrackerArea,
+    SportDetector,
+    HumanPoseDetector,
+    NoParkingDetector,
+    QueueWaitingTimerDetector,
+    SitDetector,
+    AnimalDetector,
+    AbandonedObjectDetector,
+    BehaviorDetector,
+    RemovedObjectDetector,
+    CandyCrowdDetector,
+    FireDetector,
+    ExpansionBlockDetector = 54,
+    HatDetector,
+    CountingDetector,
+    EnterZone,
+    LeftItems,
+    MissingItems,
+    SmokeDetector,
+    EntryExit,
+    PlateCoreLicensePlates,
+    PlateCoreRailCars,
+    TechnologicalPlanning
+}
+
+public enum AnalyticsDetectorOption
+{
+    PeopleMask,
+    PeopleAlive,
+    PeopleNeuroTracker,
+    PeopleDynamicAnalysis,
+    PeopleSkeletonTracking,
+    PeopleNeuroTracker3D,
+    PeopleEvaluationAge,
+    PeopleEvaluationSex,
+    PeopleEvaluationEmotions,
+    RegionRU,
+    RegionCIS,
+    RegionAmerica,
+    RegionEurope,
+    RegionAsia,
+    Deterctors,
+    OffscreenTimerDetector,
+    MaximumEventCount,
+    MaximumDetectorInstanceCount,
+    MaxTotalDetectors,
+    MaximumIntervalsCount,
+    LongVideoInterval,
+    NumberDetectorIntervals,
+    DetectorPointCount,
+    DetectorIntervalCount,
+    DetectorPolygonCount
+}
+
+public enum AnalyticsReportType
+{
+    GenderExt,
+    AllTypes
+}
