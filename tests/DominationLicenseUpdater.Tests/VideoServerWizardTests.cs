@@ -74,8 +74,10 @@ public class VideoServerWizardTests
     [InlineData("127.0.0.1:8602", "admin", "Сервер: \"127.0.0.1:8602\" не поддерживает обновление лицензий.")]
     [InlineData("127.0.0.1:8601", "admin", "Сервер 127.0.0.1:8601 не поддерживает функцию удалённого добавления каналов")]
     [InlineData("127.0.0.1:8699", "admin", "Ошибка подключения к серверу: \"127.0.0.1:8699\": Connection refused")]
-    public void ServerThatCannotBeUpdatedKeepsNextOff(string server, string password, string message)
+    public void ServerThatCannotBeUpdatedTurnsNextOff(string server, string password, string message)
     {
+        Connect(Store, "admin");
+        Assert.True(Ui.CanRun(_wizard.NextStageCommand));
         Connect(server, password);
         Assert.Equal(message, _first.ErrorMessage);
         Assert.False(Ui.CanRun(_wizard.NextStageCommand));

@@ -158,6 +158,7 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
             ErrorMessage = "";
             AccessMessage = "";
             CanNext = false;
+            this.RaisePropertyChanged(nameof(CanNext));
 
             if (connectionInfo == null)
                 return;
