@@ -43,7 +43,7 @@ public class LicenseSerializerTests
 
         Assert.True(UniversalLicenseSerializer.TryDeserialize(Keys.LicenseArea(body), Id, out FirmwareData[]? all, reporter));
         Assert.Equal([ProgramNumber.CSU, ProgramNumber.IntegrationPlatform], all!.Select(p => p.ProgramNumber));
-        Assert.Equal(5u, all[0].Licenses[1]);
+        Assert.Equal(5u, all![0].Licenses[1]);
         Assert.True(UniversalLicenseSerializer.TryDeserialize(Keys.LicenseArea(body), Id, ProgramNumber.Middle, out FirmwareData? one, reporter));
         Assert.Empty(one!.Licenses);
         Assert.False(UniversalLicenseSerializer.TryDeserialize(Keys.LicenseArea(body), Id, ProgramNumber.Nvr, out one, reporter));
