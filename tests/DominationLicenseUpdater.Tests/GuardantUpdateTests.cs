@@ -50,11 +50,9 @@ public class GuardantUpdateTests
     {
         if (Keys.RefusedOnArm()) return;
 
-        Assert.True(GuardantUpdate.Instance.TryGenerateQuestion((uint)DongleNumber.Nvr, Keys.Nvr, out var question,
-            out var id, out var publicCode, "", "", out var hash, out _));
         var licence = Keys.LicenseArea(BitConverter.GetBytes(64u));
         Assert.True(GuardantUpdate.Instance.TryPrepareAnswer(0, licence, new ProtectParams { IsHidMode = true },
-            new NumberQuestion(question, id, publicCode, hash), new ReadAccessCodes(), Keys.Vendor, out var answer, out var error), error);
+            Keys.NvrQuestion(Keys.Nvr), new ReadAccessCodes(), Keys.Vendor, out var answer, out var error), error);
 
         Assert.True(GuardantUpdate.Instance.TryApplyAnswer((uint)DongleNumber.Nvr, Keys.Nvr, answer, "", "", out error), error);
         Assert.True(NVRLicenseSerializer.TryDeserialize(Keys.ReadArea(Keys.Nvr, DongleNumber.Nvr), new DongleId(Keys.Nvr), out var licenses,
@@ -70,10 +68,9 @@ public class GuardantUpdateTests
     {
         if (Keys.RefusedOnArm()) return;
 
-        Assert.True(GuardantUpdate.Instance.TryGenerateQuestion((uint)DongleNumber.Nvr, Keys.Nvr, out var question,
-            out var id, out var publicCode, "", "", out var hash, out _));
+        var question = Keys.NvrQuestion(Keys.Nvr);
         Assert.False(GuardantUpdate.Instance.TryPrepareAnswer(0, [1], new ProtectParams(),
-            new NumberQuestion(question, Keys.Enterprise, publicCode, hash), new ReadAccessCodes(), Keys.Vendor, out var answer, out _));
+            new NumberQuestion(question.Question, Keys.Enterprise, question.PublicCode, question.Hash), new ReadAccessCodes(), Keys.Vendor, out var answer, out _));
         Assert.Empty(answer);
     }
 

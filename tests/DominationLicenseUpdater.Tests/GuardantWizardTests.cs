@@ -88,9 +88,8 @@ public class GuardantWizardTests
     /// Writes a licence area through the library's own update path, as the vendor would.
     /// </summary>
     private static bool GuardantApply(uint id, byte[] licence) =>
-        GuardantUpdate.Instance.TryGenerateQuestion((uint)DongleNumber.Nvr, id, out var question, out var dongleId, out var code, "", "", out var hash, out _)
-        && GuardantUpdate.Instance.TryPrepareAnswer(0, licence, new ProtectParams(), new NumberQuestion(question, dongleId, code, hash),
-            new ReadAccessCodes(), Keys.Vendor, out var answer, out _)
+        GuardantUpdate.Instance.TryPrepareAnswer(0, licence, new ProtectParams(), Keys.NvrQuestion(id), new ReadAccessCodes(), Keys.Vendor,
+            out var answer, out _)
         && GuardantUpdate.Instance.TryApplyAnswer((uint)DongleNumber.Nvr, id, answer, "", "", out _);
 
     [AvaloniaFact]

@@ -41,6 +41,16 @@ public static class Keys
     public static byte[] LicenseArea(byte[] body) =>
         [.. BitConverter.GetBytes((ushort)body.Length), .. body, .. SHA256.HashData(body)];
 
+    /// <summary>
+    /// A fresh update request (TRU question) of the NVR key with this ID.
+    /// </summary>
+    public static NumberQuestion NvrQuestion(uint id)
+    {
+        Assert.True(GuardantUpdate.Instance.TryGenerateQuestion((uint)DongleNumber.Nvr, id, out var question, out var dongleId,
+            out var publicCode, "", "", out var hash, out var error), error);
+        return new NumberQuestion(question, dongleId, publicCode, hash);
+    }
+
     public static byte[] ReadArea(uint id, DongleNumber type)
     {
         uint dongleId = id;
