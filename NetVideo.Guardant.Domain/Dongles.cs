@@ -20,7 +20,6 @@ public enum DongleNumber : byte
     Nvr = 3,
     NVR = Nvr,
     Middleware = 4,
-    Middle = Middleware,
     IntegrationPlatform = Middleware,
     LicenseServer = 255
 }

@@ -1,8 +1,10 @@
 // Stand-in for the Guardant API (namespace Guardant), the vendor's .NET wrapper over its USB keys.
 // No key is attached here, so this emulates keys kept in one JSON file whose path the environment
 // variable GUARDANT_KEYS gives (sample-keys.json beside this file is an example); what a call changes
-// is saved back to that file. Only the members GuardantUpdate calls are here. Access codes are taken
-// and kept, not checked. The TRU calls pack plain bytes: no real cryptography.
+// is saved back to that file. Only the members GuardantUpdate calls are here. Access codes are taken,
+// not checked. The TRU calls pack plain bytes, not encrypted, but seal the answer: an HMAC-SHA256 of
+// it under the TRU key of the key that made it, which the client key checks under its own TRU key,
+// so only an answer made with the same TRU key is applied.
 
 using System.Buffers.Binary;
 using System.Security.Cryptography;
@@ -56,7 +58,6 @@ public sealed class Handle
     internal uint FindId;
     internal int FindPosition;
     internal uint? LoggedId;
-    internal uint[] AccessCodes = [];
     internal GrdE LastError;
 }
 
@@ -149,11 +150,7 @@ public static class GrdApi
         return handle.LastError = GrdE.OK;
     }
 
-    public static GrdE GrdSetAccessCodes(Handle handle, params uint[] codes)
-    {
-        handle.AccessCodes = codes;
-        return handle.LastError = GrdE.OK;
-    }
+    public static GrdE GrdSetAccessCodes(Handle handle, params uint[] codes) => handle.LastError = GrdE.OK;
 
     public static GrdE GrdFind(Handle handle, GrdF flag, out uint id, out GrdFindInfo findInfo)
     {
@@ -271,31 +268,45 @@ public static class GrdApi
         byte[] question, uint id, uint publicCode, byte[] hash, GrdTRU flags) =>
         OnLoggedKey(handle, _ => QuestionHash(question, id, publicCode).SequenceEqual(hash) ? GrdE.OK : GrdE.BAD_PARAM);
 
+    private const int SealSize = 32;
+
+    private static byte[] Seal(string truKey, ReadOnlySpan<byte> answer) =>
+        HMACSHA256.HashData(Convert.FromBase64String(truKey), answer);
+
     /// <summary>
-    /// The answer is the question's length (one byte), the question, the address (four bytes) and
-    /// the data.
+    /// The answer is the question's length (one byte), the question, the address (four bytes), the
+    /// data and the seal. A key without a TRU key makes no answer.
     /// </summary>
     public static GrdE GrdTRU_EncryptAnswerEx(Handle handle, uint address, byte[] data, byte[] question,
         GrdAlgNum cryptAlgorithm, GrdAlgNum hashAlgorithm, out byte[] answer, GrdTRU flags)
     {
-        var result = OnLoggedKey(handle, _ => GrdE.OK);
-        answer = result == GrdE.OK ? [(byte)question.Length, .. question, .. BitConverter.GetBytes(address), .. data] : [];
+        byte[] sealedAnswer = [(byte)question.Length, .. question, .. BitConverter.GetBytes(address), .. data];
+        var result = OnLoggedKey(handle, key =>
+        {
+            if (key.TruKey == null)
+                return GrdE.BAD_PARAM;
+
+            sealedAnswer = [.. sealedAnswer, .. Seal(key.TruKey, sealedAnswer)];
+            return GrdE.OK;
+        });
+        answer = result == GrdE.OK ? sealedAnswer : [];
         return result;
     }
 
     /// <summary>
-    /// Writes the answer's data only when its question is the one the key is waiting for; the
-    /// question is then forgotten, so an answer applies once.
+    /// Writes the answer's data only when its seal matches the key's TRU key and its question is the
+    /// one the key is waiting for; the question is then forgotten, so an answer applies once.
     /// </summary>
     public static GrdE GrdTRU_ApplyAnswer(Handle handle, byte[] answer) =>
         OnLoggedKey(handle, key =>
         {
-            if (answer.Length < 1 || answer.Length < 1 + answer[0] + 4 || key.PendingQuestion == null ||
+            if (answer.Length < 1 || answer.Length < 1 + answer[0] + 4 + SealSize || key.PendingQuestion == null ||
+                key.TruKey == null || !Seal(key.TruKey, answer.AsSpan(..^SealSize)).AsSpan().SequenceEqual(answer.AsSpan(^SealSize)) ||
                 Convert.ToBase64String(answer, 1, answer[0]) != key.PendingQuestion)
                 return GrdE.BAD_PARAM;
 
             var address = BinaryPrimitives.ReadUInt32LittleEndian(answer.AsSpan(1 + answer[0]));
-            var result = key.Write(address, answer[(1 + answer[0] + 4)..]);
+            var result = key.Write(address, answer[(1 + answer[0] + 4)..^SealSize]);
             if (result == GrdE.OK)
                 key.PendingQuestion = null;
 

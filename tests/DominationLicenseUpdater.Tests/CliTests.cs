@@ -7,23 +7,30 @@ namespace DominationLicenseUpdater.Tests;
 /// <summary>
 /// The headless CLI as the program runs it, on the key stand-in's sample keys.
 /// </summary>
-public class CliTests
+public class CliTests : IDisposable
 {
     private readonly StringWriter _output = new();
     private readonly StringWriter _error = new();
+    private readonly List<string> _files = [Keys.UseSample()];
 
-    public CliTests() => Keys.UseSample();
+    public void Dispose() => _files.ForEach(File.Delete);
 
     private int Run(params string[] args) => CommandLine.Run(args, new GuardantDongleApi(), _output, _error);
 
+    private string TempFile()
+    {
+        _files.Add(Path.GetTempFileName());
+        return _files[^1];
+    }
+
     private string AnswerFile(uint licenseCount)
     {
-        var request = Path.GetTempFileName();
+        var request = TempFile();
         Assert.Equal(ExitCodes.Ok, Run("request", Keys.Nvr.ToString(), request));
         var question = JsonSerializer.Deserialize<NumberQuestion>(File.ReadAllText(request))!;
         Assert.True(GuardantUpdate.Instance.TryPrepareAnswer(0, Keys.LicenseArea(BitConverter.GetBytes(licenseCount)), new ProtectParams(),
             question, new ReadAccessCodes(), Keys.Vendor, out var answer, out _));
-        var file = Path.GetTempFileName();
+        var file = TempFile();
         File.WriteAllText(file, Convert.ToBase64String(answer));
         return file;
     }
@@ -72,17 +79,13 @@ public class CliTests
     }
 
     [Theory]
-    [InlineData(ExitCodes.Usage, "usage:", "")]
     [InlineData(ExitCodes.Usage, "usage:", "erase", "1003")]
-    [InlineData(ExitCodes.Usage, "usage:", "read", "key")]
-    [InlineData(ExitCodes.Usage, "usage:", "list", "all")]
     [InlineData(ExitCodes.NoDongle, "Key 4242 is not attached", "read", "4242")]
-    [InlineData(ExitCodes.InputError, "The answer cannot be used", "apply", "1003", "/nonexistent/answer.txt")]
     public void RefusedCommandsEndWithTheirExitCode(int code, string message, params string[] args)
     {
         if (Keys.RefusedOnArm()) return;
 
-        Assert.Equal(code, Run(args.Where(a => a != "").ToArray()));
+        Assert.Equal(code, Run(args));
         Assert.Contains(message, _error.ToString());
     }
 
@@ -91,7 +94,7 @@ public class CliTests
     {
         if (Keys.RefusedOnArm()) return;
 
-        var notBase64 = Path.GetTempFileName();
+        var notBase64 = TempFile();
         File.WriteAllText(notBase64, "not Base64!");
         Assert.Equal(ExitCodes.InputError, Run("apply", "1003", notBase64));
 

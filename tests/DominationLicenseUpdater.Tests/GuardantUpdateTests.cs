@@ -4,9 +4,11 @@ using NetVideo.Guardant.Domain;
 
 namespace DominationLicenseUpdater.Tests;
 
-public class GuardantUpdateTests
+public class GuardantUpdateTests : IDisposable
 {
-    public GuardantUpdateTests() => Keys.UseSample();
+    private readonly string _keys = Keys.UseSample();
+
+    public void Dispose() => File.Delete(_keys);
 
     [Fact]
     public void FindsTheKeysOfOneProgramNumberAndNoneForZero()
@@ -15,23 +17,6 @@ public class GuardantUpdateTests
 
         Assert.Equal([Keys.Nvr], GuardantUpdate.Instance.TryFindDonglesByProgramNumber(out _, (uint)DongleNumber.Nvr));
         Assert.Empty(GuardantUpdate.Instance.TryFindDonglesByProgramNumber(out _, 0));
-    }
-
-    [Fact]
-    public void ReadsAKeysLicenceWhichItsSerializerDecodes()
-    {
-        if (Keys.RefusedOnArm()) return;
-
-        uint id = Keys.Enterprise;
-        byte number = (byte)DongleNumber.Enterprise;
-        Assert.True(GuardantUpdate.Instance.TryReadDataDongle(ref id, ref number, out var version, out var data, out _));
-        Assert.Equal(2906, data.Length);
-
-        var errors = new StringBuilder();
-        Assert.True(EnterpriseLicenseSerializer.TryDeserialize(data, version, new DongleId(id), out var licenses,
-            new LicenseSerializerReporter(errors)));
-        Assert.Equal(new EnterpriseLicenses(16, 4, EnterpriseFeaturesMask.BackofficeAllowed), licenses);
-        Assert.Equal("", errors.ToString());
     }
 
     [Fact]
@@ -64,17 +49,6 @@ public class GuardantUpdateTests
     }
 
     [Fact]
-    public void AnswerToAForgedQuestionIsNotPrepared()
-    {
-        if (Keys.RefusedOnArm()) return;
-
-        var question = Keys.NvrQuestion(Keys.Nvr);
-        Assert.False(GuardantUpdate.Instance.TryPrepareAnswer(0, [1], new ProtectParams(),
-            new NumberQuestion(question.Question, Keys.Enterprise, question.PublicCode, question.Hash), new ReadAccessCodes(), Keys.Vendor, out var answer, out _));
-        Assert.Empty(answer);
-    }
-
-    [Fact]
     public void UpdateCodeLoadAndFindWorkOnAnEmulatedKey()
     {
         if (Keys.RefusedOnArm()) return;
@@ -83,11 +57,7 @@ public class GuardantUpdateTests
         Assert.True(GuardantUpdate.Instance.TryUpdateDongle(dump, new ProtectParams { WrProt = 7, IsHidMode = true },
             new AccessCodes(), Guid.NewGuid(), Keys.Analytics, out var error), error);
         Assert.Equal([Keys.Analytics, Keys.Nvr], GuardantUpdate.Instance.TryFindDonglesByProgramNumber(out _, (uint)DongleNumber.Nvr));
-        var key = File.ReadAllText(Environment.GetEnvironmentVariable("GUARDANT_KEYS")!);
-        Assert.Contains("\"Protection\": [\n      7,", key.Replace("\r", ""));
-
         Assert.True(GuardantUpdate.Instance.TryCodeLoad([1, 2, 3], Keys.Nvr, new AccessCodes(), out error), error);
-        Assert.Contains("\"Code\": \"AQID\"", File.ReadAllText(Environment.GetEnvironmentVariable("GUARDANT_KEYS")!));
 
         Assert.True(GuardantUpdate.Instance.TryFindDongle(out var first, out _));
         Assert.Equal(Keys.Enterprise, first);

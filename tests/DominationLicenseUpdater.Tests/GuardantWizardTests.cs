@@ -11,20 +11,22 @@ namespace DominationLicenseUpdater.Tests;
 /// <summary>
 /// The Guardant wizard in the main window, on the key stand-in's sample keys.
 /// </summary>
-public class GuardantWizardTests
+public class GuardantWizardTests : IDisposable
 {
+    private readonly string _keys = Keys.UseSample();
     private readonly Window _window;
     private readonly MainGuardantUpdateViewModel _wizard;
     private readonly GuardantListViewModel _list;
 
     public GuardantWizardTests()
     {
-        Keys.UseSample();
         (_window, _wizard) = Ui.OpenWizard<MainGuardantUpdateViewModel>(main => main.UpdateGuardantCommand);
         _list = (GuardantListViewModel)_wizard.CurrentStage;
         if (!Keys.RefusedOnArm())
             Ui.WaitUntil(() => !_list.Searching);
     }
+
+    public void Dispose() => File.Delete(_keys);
 
     private GuardantInfoViewModel Key(uint id) => _list.Dongles.Single(d => d.DongleId.InternalId == id);
 

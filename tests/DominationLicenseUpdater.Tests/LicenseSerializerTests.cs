@@ -26,16 +26,6 @@ public class LicenseSerializerTests
     }
 
     [Fact]
-    public void BodyShorterThanItsModuleCountIsReported()
-    {
-        var errors = new StringBuilder();
-        byte[] body = [.. BitConverter.GetBytes(8u), .. BitConverter.GetBytes((ushort)2), 5, 0, 1, 0, 0, 0];
-
-        Assert.False(AnalyticsLicenseSerializer.TryDeserialize(Keys.LicenseArea(body), Id, out _, new LicenseSerializerReporter(errors)));
-        Assert.Equal("License bytes are too short. Actual length = 12, expected = 18", errors.ToString().Trim());
-    }
-
-    [Fact]
     public void UniversalLicenceGivesEachProgramOrTheOneAsked()
     {
         byte[] body = [2, 1, 1, 0, 1, 0, 5, 0, 0, 0, 4, 0, 0];

@@ -27,11 +27,12 @@ public static class Ui
     private static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new();
 
     /// <summary>
-    /// Runs the UI thread's work until the condition holds; fails after ten seconds.
+    /// Runs the UI thread's pending work, then more until the condition holds; fails after ten seconds.
     /// </summary>
     public static void WaitUntil(Func<bool> condition)
     {
         var until = DateTime.UtcNow.AddSeconds(10);
+        Dispatcher.UIThread.RunJobs();
         while (!condition())
         {
             Assert.True(DateTime.UtcNow < until, "timed out");

@@ -8,7 +8,7 @@ namespace DominationLicenseUpdater.Tests;
 /// <summary>
 /// The video-server wizard in the main window, on the server stand-in's sample servers.
 /// </summary>
-public class VideoServerWizardTests
+public class VideoServerWizardTests : IDisposable
 {
     private const string Store = "127.0.0.1:8600  'Склад'";
 
@@ -23,6 +23,8 @@ public class VideoServerWizardTests
         _first = (FirstStageViewModel)_wizard.CurrentStage;
         Ui.WaitUntil(() => _first.Servers.Count == 3);
     }
+
+    public void Dispose() => File.Delete(_servers);
 
     private void Connect(string server, string password)
     {

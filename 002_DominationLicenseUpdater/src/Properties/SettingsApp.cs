@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 
 namespace DominationLicenseUpdater.Properties;
 
@@ -12,12 +11,7 @@ public class SettingsApp
     private static readonly string FilePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DominationLicenseUpdater", "settings.txt");
 
-    public static SettingsApp Default { get; } = new()
-    {
-        WorkingDir = File.Exists(FilePath)
-            ? File.ReadLines(FilePath).FirstOrDefault(line => line.StartsWith("WorkingDir="))?["WorkingDir=".Length..] ?? ""
-            : ""
-    };
+    public static SettingsApp Default { get; } = new();
 
     /// <summary>
     /// The folder of the last file the user chose.

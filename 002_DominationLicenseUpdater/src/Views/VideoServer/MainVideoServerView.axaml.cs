@@ -6,8 +6,8 @@ public partial class MainVideoServerView : UserControl
 {
     public MainVideoServerView()
     {
-        // Loads the AXAML layout; its compiled bindings expect a MainVideoServerViewModel
-        // DataContext.
+        // Loads the AXAML layout; its compiled bindings expect a
+        // MainVideoServerUpdateViewModel DataContext.
         InitializeComponent();
     }
 }
