@@ -82,6 +82,8 @@ public class UpdateConnection
         await Task.Delay(10, cancellationToken);
         if (!_connected)
             throw new InvalidOperationException("Not connected");
+        if (string.IsNullOrWhiteSpace(license))
+            throw new InvalidOperationException("No licence to install");
 
         var servers = ServerRecord.Load();
         Find(servers).License = license;

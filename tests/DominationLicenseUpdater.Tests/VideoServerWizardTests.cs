@@ -85,7 +85,17 @@ public class VideoServerWizardTests : IDisposable
         Assert.False(Ui.CanRun(_wizard.NextStageCommand));
     }
 
-    private static string LicenseFor(string rKey, string license) =>
+    [AvaloniaFact]
+    public void AddressChangedAfterConnectingTurnsNextOff()
+    {
+        Connect(Store, "admin");
+        Ui.Find<TextBox>(_window).Text = "abc";
+        Ui.WaitUntil(() => true);
+        Assert.False(Ui.CanRun(_wizard.NextStageCommand));
+        Assert.False(_first.IsConnectionSuccess);
+    }
+
+    private static string LicenseFor(string rKey, string? license) =>
         new LicenseContainer { ServerDescription = new ServerDescription { Inn = "7701234567", RKey = rKey }, License = license }.Encode();
 
     private FinishUpdatingStageViewModel Install(string licence)
@@ -108,6 +118,14 @@ public class VideoServerWizardTests : IDisposable
         Assert.Equal("Лицензия успешно установлена на сервер.", finish.ResultText);
         Assert.Contains("\"License\": \"channels=32\"", File.ReadAllText(_servers));
         Assert.False(Ui.CanRun(_wizard.PrevStageCommand));
+    }
+
+    [AvaloniaFact]
+    public void RequestWithNoLicenceInstallsNothing()
+    {
+        var servers = File.ReadAllText(_servers);
+        Assert.Equal("Ошибка подключения к серверу: \"127.0.0.1:8600\": No licence to install", Install(LicenseFor("5F3A-91C2", null)).ErrorText);
+        Assert.Equal(servers, File.ReadAllText(_servers));
     }
 
     [AvaloniaFact]

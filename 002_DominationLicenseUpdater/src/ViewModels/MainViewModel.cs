@@ -26,13 +26,21 @@ public class MainViewModel : ViewModelBase
         UpdateGuardantCommand = ReactiveCommand.Create(() =>
         {
             var wizard = new MainGuardantUpdateViewModel();
-            wizard.CloseUpdateGuardant += (_, _) => CurrentViewModel = null;
+            wizard.CloseUpdateGuardant += (_, _) =>
+            {
+                CurrentViewModel = null;
+                wizard.Dispose();
+            };
             CurrentViewModel = wizard;
         });
         UpdateVideoServerCommand = ReactiveCommand.Create(() =>
         {
             var wizard = new MainVideoServerUpdateViewModel();
-            wizard.CloseUpdateGuardant += (_, _) => CurrentViewModel = null;
+            wizard.CloseUpdateGuardant += (_, _) =>
+            {
+                CurrentViewModel = null;
+                wizard.Dispose();
+            };
             CurrentViewModel = wizard;
         });
     }

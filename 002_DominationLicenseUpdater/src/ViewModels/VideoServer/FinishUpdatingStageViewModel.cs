@@ -88,9 +88,13 @@ class FinishUpdatingStageViewModel : StageViewModel
             CanPrev = false;
             this.RaisePropertyChanged(nameof(CanPrev));
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is InvalidHashException or IncompatibleServerException)
         {
             ErrorText = ex.Message;
+        }
+        catch (Exception ex)
+        {
+            ErrorText = FirstStageViewModel.ConnectionErrorMessage(ex, connectionInfo);
         }
 
         IsUpdating = false;

@@ -127,6 +127,11 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
                     ? new ConnectionInfo {Host = host, Port = port, Password = Password}
                     : null;
                 ShowMessage(error);
+                // The connection shown and Next belong to the address it was made with.
+                IsConnectionSuccess = false;
+                AccessMessage = "";
+                CanNext = false;
+                this.RaisePropertyChanged(nameof(CanNext));
             }
         }
 
@@ -169,32 +174,9 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
             {
                 serverDescriptionViewModel = await GetLicenseInfoAsync(connectionInfo);
             }
-            catch (UnauthorizedAccessException)
-            {
-                var accessMessage = $"Ошибка подключения к серверу: \"{connectionInfo.Host}:{connectionInfo.Port}\": Неверный пароль";
-                Log(accessMessage);
-                ShowMessage(accessMessage);
-                return;
-            }
-            catch (TaskCanceledException)
-            {
-                var taskCanceledExceptionMessage =
-                    $"Ошибка обновления лицензии на сервере {connectionInfo.Host}:{connectionInfo.Port}: сервер не отвечает";
-                Log(taskCanceledExceptionMessage);
-                ShowMessage(taskCanceledExceptionMessage);
-                return;
-            }
-            catch (ConnectionLimitException)
-            {
-                var connectionLimitErrorMessage =
-                    $"Ошибка подключения к серверу: \"{connectionInfo.Host}:{connectionInfo.Port}\": Превышено количество подключений";
-                Log(connectionLimitErrorMessage);
-                ShowMessage(connectionLimitErrorMessage);
-                return;
-            }
             catch (Exception ex)
             {
-                var errorMessage = $"Ошибка подключения к серверу: \"{connectionInfo.Host}:{connectionInfo.Port}\": {ex.Message}";
+                var errorMessage = ConnectionErrorMessage(ex, connectionInfo);
                 Log(errorMessage);
                 ShowMessage(errorMessage);
                 return;
@@ -235,6 +217,18 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
             ServerDescriptionViewModel = serverDescriptionViewModel;
             IsConnectionSuccess = true;
         }
+
+        /// <summary>
+        /// The text for a failed call to the server: a wrong password, no answer in time, no free
+        /// connection, or any other error with its message.
+        /// </summary>
+        internal static string ConnectionErrorMessage(Exception exception, ConnectionInfo connectionInfo) => exception switch
+        {
+            UnauthorizedAccessException => $"Ошибка подключения к серверу: \"{connectionInfo.Host}:{connectionInfo.Port}\": Неверный пароль",
+            TaskCanceledException => $"Ошибка обновления лицензии на сервере {connectionInfo.Host}:{connectionInfo.Port}: сервер не отвечает",
+            ConnectionLimitException => $"Ошибка подключения к серверу: \"{connectionInfo.Host}:{connectionInfo.Port}\": Превышено количество подключений",
+            _ => $"Ошибка подключения к серверу: \"{connectionInfo.Host}:{connectionInfo.Port}\": {exception.Message}"
+        };
 
         public ServerDescriptionViewModel ServerDescriptionViewModel
         {

@@ -116,13 +116,22 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
                     try
                     {
                         File.WriteAllText(result, text);
-                        // This runs only after a successful write, so the file manager is pointed
-                        // at a file that exists.
-                        await OpenFolder(result);
                     }
                     catch (Exception ex)
                     {
                         ShowMessage($"Ошибка сохранения в файл: {ex.Message}");
+                        return;
+                    }
+
+                    // This runs only after a successful write, so the file manager is pointed at a
+                    // file that exists. Showing it is not part of the save: where no file manager
+                    // can, nothing is reported.
+                    try
+                    {
+                        await OpenFolder(result);
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
             }
