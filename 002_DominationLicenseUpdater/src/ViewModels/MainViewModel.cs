@@ -1,3 +1,4 @@
+using System;
 using System.Reactive;
 using DominationLicenseUpdater.ViewModels.Guardant;
 using ReactiveUI;
@@ -26,22 +27,23 @@ public class MainViewModel : ViewModelBase
         UpdateGuardantCommand = ReactiveCommand.Create(() =>
         {
             var wizard = new MainGuardantUpdateViewModel();
-            wizard.CloseUpdateGuardant += (_, _) =>
-            {
-                CurrentViewModel = null;
-                wizard.Dispose();
-            };
+            wizard.CloseUpdateGuardant += (_, _) => Close(wizard);
             CurrentViewModel = wizard;
         });
         UpdateVideoServerCommand = ReactiveCommand.Create(() =>
         {
             var wizard = new MainVideoServerUpdateViewModel();
-            wizard.CloseUpdateGuardant += (_, _) =>
-            {
-                CurrentViewModel = null;
-                wizard.Dispose();
-            };
+            wizard.CloseUpdateGuardant += (_, _) => Close(wizard);
             CurrentViewModel = wizard;
         });
+    }
+
+    /// <summary>
+    /// Brings the start screen back and disposes the wizard that closed.
+    /// </summary>
+    private void Close(IDisposable wizard)
+    {
+        CurrentViewModel = null;
+        wizard.Dispose();
     }
 }
