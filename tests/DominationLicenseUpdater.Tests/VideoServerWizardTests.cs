@@ -86,13 +86,20 @@ public class VideoServerWizardTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void AddressChangedAfterConnectingTurnsNextOff()
+    public void AddressChangedAfterOrWhileConnectingTurnsNextOff()
     {
         Connect(Store, "admin");
         Ui.Find<TextBox>(_window).Text = "abc";
         Ui.WaitUntil(() => true);
         Assert.False(Ui.CanRun(_wizard.NextStageCommand));
         Assert.False(_first.IsConnectionSuccess);
+
+        Ui.Find<TextBox>(_window).Text = Store;
+        _first.GetLicenseInfoCommand.Execute(_first.ConnectionInfo).Subscribe();
+        Ui.Find<TextBox>(_window).Text = "abc";
+        Ui.WaitUntil(() => !_first.IsAnswerAwaiting);
+        Assert.Equal("Порт видеосервера не указан.", _first.ErrorMessage);
+        Assert.False(Ui.CanRun(_wizard.NextStageCommand));
     }
 
     private static string LicenseFor(string rKey, string? license) =>

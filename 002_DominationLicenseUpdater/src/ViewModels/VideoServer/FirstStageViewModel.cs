@@ -186,6 +186,10 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
                 IsAnswerAwaiting = false;
             }
 
+            // The address changed while connecting: the result belongs to the old one.
+            if (connectionInfo != ConnectionInfo)
+                return;
+
             if (!NetVideoServerFeatures.IsLicenseUpdateSupported(new DominationVersion(serverDescriptionViewModel.Version))
                 || string.IsNullOrEmpty(serverDescriptionViewModel.RKey))
             {
@@ -279,7 +283,7 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
                 VideoInputs = connection.VideoInputs,
                 Name = connection.Name
             };
-            return new ServerDescriptionViewModel(serverDescription, $"{ConnectionInfo.Host}:{ConnectionInfo.Port}", connection.Name);
+            return new ServerDescriptionViewModel(serverDescription, $"{connectionInfo.Host}:{connectionInfo.Port}", connection.Name);
         }
 
         public override IStage Next()
@@ -342,7 +346,12 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
                 error = "Порт видеосервера не указан.";
                 return false;
             }
-            if (!ushort.TryParse(digits, out port))
+            if (!digits.All(char.IsDigit))
+            {
+                error = "Неверный формат. Укажите адрес в формате 'хост:порт'";
+                return false;
+            }
+            if (!ushort.TryParse(digits, out port) || port == 0)
             {
                 error = "Порт видеосервера должен быть от 1 до 65535";
                 return false;
@@ -403,7 +412,9 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
                 if (_servers.All(item => ServersListItemsComparer.Compare(item, connectPoint) != 0))
                 {
                     AddSorted(_servers, connectPoint, ServersListItemsComparer);
-                    SelectedServerInServers = 0;
+                    // The first server found is selected; a later one keeps the user's choice.
+                    if (SelectedServer == null)
+                        SelectedServerInServers = 0;
                 }
             });
         }
