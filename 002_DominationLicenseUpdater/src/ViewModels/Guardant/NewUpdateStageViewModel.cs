@@ -50,10 +50,18 @@ internal class NewUpdateStageViewModel : StageViewModel
 
     public ReactiveCommand<Unit, Unit> CopyToClipboardCommand { get; }
         
-    private void OnCopyToClipboardCommandExecuted()
+    private async void OnCopyToClipboardCommandExecuted()
     {
         ErrorText = "";
-        Clipboard?.SetTextAsync(ResultText);
+        try
+        {
+            if (Clipboard != null)
+                await Clipboard.SetTextAsync(ResultText);
+        }
+        catch (Exception ex)
+        {
+            ErrorText = ex.Message;
+        }
     }
         
     public ReactiveCommand<Unit, Unit> SaveToFileCommand { get; }

@@ -158,7 +158,8 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
             {
                 using var fileOpener = new Process();
                 fileOpener.StartInfo.FileName = "open";
-                fileOpener.StartInfo.Arguments = "-R " + path;
+                fileOpener.StartInfo.ArgumentList.Add("-R");
+                fileOpener.StartInfo.ArgumentList.Add(path);
                 fileOpener.Start();
                 await fileOpener.WaitForExitAsync(CancellationToken.None);
                 return;
@@ -172,7 +173,7 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
                     StartInfo = new ProcessStartInfo()
                     {
                         FileName = "dbus-send",
-                        Arguments = "--print-reply --dest=org.freedesktop.FileManager1 /org/freedesktop/FileManager1 org.freedesktop.FileManager1.ShowItems array:string:\"file://" + path + "\" string:\"\"",
+                        Arguments = "--print-reply --dest=org.freedesktop.FileManager1 /org/freedesktop/FileManager1 org.freedesktop.FileManager1.ShowItems array:string:\"" + new Uri(path).AbsoluteUri + "\" string:\"\"",
                         UseShellExecute = true
                     }
                 };
@@ -200,11 +201,12 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
         /// When the application or its clipboard is null, nothing is copied and no message is
         /// shown.
         /// </summary>
-        private void ClipboardSetText(string text)
+        private async void ClipboardSetText(string text)
         {
             try
             {
-                Clipboard?.SetTextAsync(text);
+                if (Clipboard != null)
+                    await Clipboard.SetTextAsync(text);
             }
             catch (Exception ex)
             {
