@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using DominationLicenseUpdater.ViewModels.Guardant;
@@ -93,6 +94,23 @@ public class GuardantWizardTests : IDisposable
         GuardantUpdate.Instance.TryPrepareAnswer(0, licence, new ProtectParams(), Keys.NvrQuestion(id), new ReadAccessCodes(), Keys.Vendor,
             out var answer, out _)
         && GuardantUpdate.Instance.TryApplyAnswer((uint)DongleNumber.Nvr, id, answer, "", "", out _);
+
+    [AvaloniaFact]
+    public void RequestForAKeyPulledOutAfterListingShowsTheError()
+    {
+        if (Keys.RefusedOnArm()) return;
+
+        Ui.Find<DataGrid>(_window).SelectedItem = Key(Keys.Nvr);
+        Ui.Run(_wizard.NextStageCommand);
+        var keys = JsonNode.Parse(File.ReadAllText(_keys))!.AsArray();
+        keys.Remove(keys.Single(key => (uint)key!["Id"]! == Keys.Nvr));
+        File.WriteAllText(_keys, keys.ToJsonString());
+        Ui.Run(_wizard.NextStageCommand);
+        var request = (NewUpdateStageViewModel)_wizard.CurrentStage;
+        Ui.WaitUntil(() => !request.IsUpdating);
+        Assert.Contains("Не удалось создать запрос для ключа с ID = 1003", Ui.Texts(_window));
+        Assert.False(Ui.CanRun(_wizard.NextStageCommand));
+    }
 
     [AvaloniaFact]
     public void RequestThenVendorsAnswerUpdatesTheKeyOnce()

@@ -105,6 +105,8 @@ internal class GuardantListViewModel : StageViewModel
         }
         catch (Exception ex)
         {
+            // The search is over: the list shows that no key was found.
+            Dispatcher.UIThread.Post(() => Searching = false);
             if (!File.Exists("log.txt")) 
                 File.Create("log.txt").Dispose();
             
