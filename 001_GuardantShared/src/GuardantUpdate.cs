@@ -12,13 +12,14 @@ public class GuardantUpdate : IDisposable
 {
     private bool _disposed;
     private static GuardantUpdate? _instance;
+    private static object? _instanceLock;
 
     /// <summary>
     /// The first access loads the native library and calls GrdStartup, so it can throw
     /// PlatformNotSupportedException or Exception.
     /// </summary>
     public static GuardantUpdate Instance =>
-        LazyInitializer.EnsureInitialized(ref _instance, () => new GuardantUpdate());
+        LazyInitializer.EnsureInitialized(ref _instance, ref _instanceLock, () => new GuardantUpdate());
 
     #region Константы и переменные для вызова функций для работы с ключом
 
