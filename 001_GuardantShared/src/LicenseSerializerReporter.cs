@@ -9,25 +9,25 @@ namespace GuardantShared;
 /// </summary>
 public class LicenseSerializerReporter : ILicenseSerializerReporter
 {
-    private StringBuilder b;
+    private StringBuilder _builder;
     
     public LicenseSerializerReporter(StringBuilder builder)
     {
-        b = builder;
+        _builder = builder;
     }
     
     public void LicenseBytesTooShort(DongleId dongleId, int licenseBytesLength, int expectedLength)
     {
-        b.AppendLine($"License bytes are too short. Actual length = {licenseBytesLength}, expected = {expectedLength}");
+        _builder.AppendLine($"License bytes are too short. Actual length = {licenseBytesLength}, expected = {expectedLength}");
     }
 
     public void InvalidHash(DongleId dongleId)
     {
-        b.AppendLine("Invalid hash");
+        _builder.AppendLine("Invalid hash");
     }
 
     public void UnsupportedVersion(byte version)
     {
-        b.AppendLine($"Version {version} is unsupported");
+        _builder.AppendLine($"Version {version} is unsupported");
     }
 }

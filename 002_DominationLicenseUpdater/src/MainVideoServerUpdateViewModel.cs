@@ -8,7 +8,7 @@ namespace DominationLicenseUpdater;
 
 public class MainVideoServerUpdateViewModel : ViewModelBase, IDisposable
 {
-    public event EventHandler CloseUpdateGuardant;
+    public event EventHandler CloseUpdateVideoServer;
     
     private IStage _currentStage;
     
@@ -25,14 +25,14 @@ public class MainVideoServerUpdateViewModel : ViewModelBase, IDisposable
     {
         CurrentStage = CurrentStage?.Next();
         if (CurrentStage == null)
-            CloseUpdateGuardant?.Invoke(this, EventArgs.Empty);
+            CloseUpdateVideoServer?.Invoke(this, EventArgs.Empty);
     }
 
     private void OnPrevStageCommandExecuted()
     {
         CurrentStage = CurrentStage?.Prev();
         if (CurrentStage == null)
-            CloseUpdateGuardant?.Invoke(this, EventArgs.Empty);
+            CloseUpdateVideoServer?.Invoke(this, EventArgs.Empty);
     }
 
     public ReactiveCommand<Unit, Unit> NextStageCommand { get; }

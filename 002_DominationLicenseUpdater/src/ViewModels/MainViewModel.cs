@@ -33,7 +33,7 @@ public class MainViewModel : ViewModelBase
         UpdateVideoServerCommand = ReactiveCommand.Create(() =>
         {
             var wizard = new MainVideoServerUpdateViewModel();
-            wizard.CloseUpdateGuardant += (_, _) => Close(wizard);
+            wizard.CloseUpdateVideoServer += (_, _) => Close(wizard);
             CurrentViewModel = wizard;
         });
     }

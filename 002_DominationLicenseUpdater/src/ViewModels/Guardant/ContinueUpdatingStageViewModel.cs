@@ -100,13 +100,13 @@ namespace DominationLicenseUpdater.ViewModels.Guardant
                 var folder = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 var openFileDialog = new OpenFileDialog();
                 openFileDialog.AllowMultiple = false;
-                List<FileDialogFilter> f = new List<FileDialogFilter>();
-                var filterXML = new FileDialogFilter();
-                filterXML.Extensions.Add(FileExtension);
-                filterXML.Name = "Json files";
-                f.Add(filterXML);
+                List<FileDialogFilter> filters = new List<FileDialogFilter>();
+                var jsonFilter = new FileDialogFilter();
+                jsonFilter.Extensions.Add(FileExtension);
+                jsonFilter.Name = "Json files";
+                filters.Add(jsonFilter);
                 openFileDialog.Directory = folder;
-                openFileDialog.Filters = f;
+                openFileDialog.Filters = filters;
 
                 var app = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
                 if (app != null)
@@ -169,8 +169,8 @@ namespace DominationLicenseUpdater.ViewModels.Guardant
         public ContinueUpdatingStageViewModel(Infrastructure.IStage prevStage, DongleInfo dongleInfo) : base(prevStage)
         {
             this.DongleInfo = dongleInfo;
-            this.GetFromClipboardCommand = ReactiveUI.ReactiveCommand.Create(this.OnGetFromClipboardCommandExecuted);
-            this.GetFromFileCommand = ReactiveUI.ReactiveCommand.Create(OnGetFromFileCommandExecuted);
+            this.GetFromClipboardCommand = ReactiveCommand.Create(this.OnGetFromClipboardCommandExecuted);
+            this.GetFromFileCommand = ReactiveCommand.Create(OnGetFromFileCommandExecuted);
         }
     }
 }

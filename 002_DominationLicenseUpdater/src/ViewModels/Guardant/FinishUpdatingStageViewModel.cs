@@ -64,10 +64,9 @@ namespace DominationLicenseUpdater.ViewModels.Guardant
             try
             {
                 // A decode error here still ends up in ErrorText through the catch below.
-                var updatedU8s = Convert.FromBase64String(answerText);
+                var answer = Convert.FromBase64String(answerText);
                 string errorMessage = "";
-                // The program number is cast to byte first, so only its low 8 bits reach the call.
-                var status = await Task.Run(() => GuardantUpdate.Instance.TryApplyAnswer((uint)(byte)DongleInfo.ProgramNumber, DongleInfo.Id.InternalId, updatedU8s, DongleAccessCodes.PublicCode, DongleAccessCodes.PrivateReadCode, out errorMessage));
+                var status = await Task.Run(() => GuardantUpdate.Instance.TryApplyAnswer((byte)DongleInfo.ProgramNumber, DongleInfo.Id.InternalId, answer, DongleAccessCodes.PublicCode, DongleAccessCodes.PrivateReadCode, out errorMessage));
                 if (status)
                 {
                     ResultText = "Ключ успешно обновлен.";

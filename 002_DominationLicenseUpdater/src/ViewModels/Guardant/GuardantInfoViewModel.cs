@@ -59,15 +59,12 @@ class GuardantInfoViewModel : ViewModelBase
             // The read takes the ID and number by ref. Decoding still uses the DongleNumber and DongleId
             // properties, not whatever the read writes back.
             byte dongleNumber = (byte)DongleNumber;
-            uint hid = DongleId.InternalId;
-            byte algorithmVersion = 0;
-            byte[] data = [];
-            string error = string.Empty;
+            uint dongleId = DongleId.InternalId;
 
-            if (GuardantUpdate.Instance.TryReadDataDongle(ref hid,
-                ref dongleNumber, out algorithmVersion,
-                out data,
-                out error,
+            if (GuardantUpdate.Instance.TryReadDataDongle(ref dongleId,
+                ref dongleNumber, out var algorithmVersion,
+                out var data,
+                out _,
                 2906))
             {
                 Dispatcher.UIThread.Post(() => DeserializeData(DongleNumber, DongleId, algorithmVersion, data));
@@ -158,7 +155,7 @@ class GuardantInfoViewModel : ViewModelBase
         }
 
         // This overload returns an array of FirmwareData, and all of them go to one view model.
-        if (dongleNumber == (DongleNumber)255)
+        if (dongleNumber == DongleNumber.LicenseServer)
         {
             LicenseSerializerReporter reporter = new(_errors);
 

@@ -64,11 +64,6 @@ internal class MainGuardantUpdateViewModel : ViewModelBase, IDisposable
         PrevStageCommand = ReactiveCommand.Create(OnPrevStageCommandExecuted, canPrevStageCommandExecute);
     }
     
-    private bool CanExecute(object arg)
-    {
-        return CurrentStage?.CanNext ?? false;
-    }
-
     public void Dispose()
     {
         

@@ -83,10 +83,9 @@ internal class NewUpdateStageViewModel : StageViewModel
             // A null result means the dialog was cancelled.
             if (result != null)
             {
-                var fileName = result;
                 try
                 {
-                    System.IO.File.WriteAllText(fileName, ResultText);
+                    System.IO.File.WriteAllText(result, ResultText);
                 }
                 catch (Exception ex)
                 {

@@ -30,7 +30,7 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
         private bool _isPopupOpened;
         private string _errorMessage;
         private string _accessMessage;
-        public bool _isConnectionSuccess;
+        private bool _isConnectionSuccess;
         private ServerDescription _serverDescription;
         private ServerDescriptionViewModel _serverDescriptionViewModel;
         private string _licenseInfoEncodedString;
@@ -203,9 +203,9 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
 
             if (!IsHaspPro(serverDescriptionViewModel.RKey))
             {
-                var message2 = $"Сервер {connectionInfo.Host}:{connectionInfo.Port} не поддерживает функцию удалённого добавления каналов";
-                Log(message2);
-                ShowMessage(message2);
+                var remoteChannelsErrorMessage = $"Сервер {connectionInfo.Host}:{connectionInfo.Port} не поддерживает функцию удалённого добавления каналов";
+                Log(remoteChannelsErrorMessage);
+                ShowMessage(remoteChannelsErrorMessage);
                 return;
             }
 
@@ -288,16 +288,12 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
 
         public override IStage Next()
         {
-            IStage nextStage;
-
             if (!IsNewUpdate)
             {
-                nextStage = new ContinueUpdatingStageViewModel(this, _connectionInfo);
-                return nextStage;
+                return new ContinueUpdatingStageViewModel(this, _connectionInfo);
             }
 
-            nextStage = new NewUpdateStageViewModel(this, _serverDescription, _licenseInfoEncodedString, _connectionInfo, ServerDescriptionViewModel.Name);
-            return nextStage;
+            return new NewUpdateStageViewModel(this, _serverDescription, _licenseInfoEncodedString, _connectionInfo, ServerDescriptionViewModel.Name);
         }
 
         private static bool TryParseConnectionPoint(string value, out string host, out ushort port, out string error)
@@ -382,10 +378,10 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
         public void StartServersDiscovery(NetVideoServerDiscovery discovery, CancellationToken cancellationToken)
         {
             var dispatcher = Dispatcher.UIThread;
-            Task.Factory.StartNew(() => GetDiscoveryTaskFactory(discovery, dispatcher, cancellationToken), cancellationToken);
+            Task.Factory.StartNew(() => DiscoverServersAsync(discovery, dispatcher, cancellationToken), cancellationToken);
         }
 
-        private async Task GetDiscoveryTaskFactory(NetVideoServerDiscovery discovery, Dispatcher dispatcher, CancellationToken cancellationToken)
+        private async Task DiscoverServersAsync(NetVideoServerDiscovery discovery, Dispatcher dispatcher, CancellationToken cancellationToken)
         {
             try
             {
@@ -435,12 +431,12 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
 
                     var xBytes = xIp.GetAddressBytes();
                     var yBytes = yIp.GetAddressBytes();
-                    netComparison = (xBytes.Length).CompareTo(yBytes.Length);
+                    netComparison = xBytes.Length.CompareTo(yBytes.Length);
                     if (netComparison != 0)
                         return netComparison;
                     for (var i = 0; i < xBytes.Length; i++)
                     {
-                        netComparison = (xBytes[i]).CompareTo(yBytes[i]);
+                        netComparison = xBytes[i].CompareTo(yBytes[i]);
                         if (netComparison != 0)
                             return netComparison;
                     }

@@ -36,9 +36,9 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
             set => this.RaiseAndSetIfChanged(ref _serverDescriptionViewModel, value);
         }
 
-        public ReactiveUI.ReactiveCommand<string, Unit> CopyLicenseToClipboardCommand { get; }
+        public ReactiveCommand<string, Unit> CopyLicenseToClipboardCommand { get; }
 
-        public ReactiveUI.ReactiveCommand<string, Unit> SaveLicenseToFileCommand { get; }
+        public ReactiveCommand<string, Unit> SaveLicenseToFileCommand { get; }
 
         public override bool CanNext { get; set; } = true;
 
@@ -47,8 +47,8 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
 
         public NewUpdateStageViewModel(Infrastructure.IStage prevStage, ServerDescription serverDescription, string licenseInfoEncodedString, ConnectionInfo connectionInfo, string serverTitle) : base(prevStage)
         {
-            CopyLicenseToClipboardCommand = ReactiveUI.ReactiveCommand.Create<string>(ClipboardSetText);
-            SaveLicenseToFileCommand = ReactiveUI.ReactiveCommand.Create<string>(SaveLicenseToFile);
+            CopyLicenseToClipboardCommand = ReactiveCommand.Create<string>(ClipboardSetText);
+            SaveLicenseToFileCommand = ReactiveCommand.Create<string>(SaveLicenseToFile);
 
             _serverDescription = serverDescription;
             // Host and port are read just below for the server caption, so a null connection fails
@@ -92,12 +92,12 @@ namespace DominationLicenseUpdater.ViewModels.VideoServer
             saveFileDialog.Filters.Add(filterTXT);
             saveFileDialog.Filters.Add(filterAll);
 
-            var newApp = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+            var app = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
             // Without a classic desktop lifetime there is no main window to own the dialog, so
             // nothing is saved.
-            if (newApp != null)
+            if (app != null)
             {
-                var result = await saveFileDialog.ShowAsync(newApp.MainWindow);
+                var result = await saveFileDialog.ShowAsync(app.MainWindow);
                 // A null result means the user cancelled the dialog.
                 if (result != null)
                 {

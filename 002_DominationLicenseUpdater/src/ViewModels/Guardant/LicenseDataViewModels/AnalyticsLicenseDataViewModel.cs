@@ -25,9 +25,9 @@ internal class AnalyticsLicenseDataViewModel : LicenseDataViewModel
         AddAllModules(Licenses.AnalyticsModules);
     }
 
-    private void AddAllModules(IReadOnlyList<AnalyticsModule> licensesAnalyticsModules)
+    private void AddAllModules(IReadOnlyList<AnalyticsModule> modules)
     {
-        foreach (var (key, channelCount) in licensesAnalyticsModules.Where(x => x.ModuleCount !=0).OrderBy(x => x.ModuleNumber))
+        foreach (var (key, channelCount) in modules.Where(x => x.ModuleCount !=0).OrderBy(x => x.ModuleNumber))
         {
             // The key-70 row is inserted at index 1, right after the count row. With modules 5, 70
             // and 80 the rows are: count, 70, 5, 80.

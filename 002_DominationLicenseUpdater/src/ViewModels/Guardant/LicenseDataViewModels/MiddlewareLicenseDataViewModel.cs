@@ -14,12 +14,12 @@ internal class MiddlewareLicenseDataViewModel : LicenseDataViewModel
         Licenses = licenses;
         // Rows are ordered by feature key. Values are shown via ToString, not through
         // GetValueDescription.
-        foreach (var licensesLicense in Licenses.Licenses.OrderBy(x => x.Key))
+        foreach (var license in Licenses.Licenses.OrderBy(x => x.Key))
         {
-            var value = licensesLicense.Value;
-            var description = DescriptionResources.GetDescription(ProgramNumber, licensesLicense.Key);
-            var bitmap = ImagesResources.GetImage(ProgramNumber, licensesLicense.Key);
-            AvailableFeatures.Add(new FeatureViewModel(bitmap, description, value.ToString()));
+            var value = license.Value;
+            var description = DescriptionResources.GetDescription(ProgramNumber, license.Key);
+            var image = ImagesResources.GetImage(ProgramNumber, license.Key);
+            AvailableFeatures.Add(new FeatureViewModel(image, description, value.ToString()));
         }
     }
 }

@@ -31,19 +31,19 @@ internal class UniversalLicenseDataViewModel : ClosableViewModel
        // licences still gets an empty group.
        foreach (var program in licenses) 
        {
-           ProgramFeaturesViewModel pfvm = new ProgramFeaturesViewModel(DescriptionResources.GetProgramNameDescription(program.ProgramNumber));
+           ProgramFeaturesViewModel programFeatures = new ProgramFeaturesViewModel(DescriptionResources.GetProgramNameDescription(program.ProgramNumber));
             foreach (var license in program.Licenses.OrderBy(x => x.Key))
             {
                 var featureKey = license.Key;
-                var bitmap = ImagesResources.GetImage(program.ProgramNumber, featureKey);
+                var image = ImagesResources.GetImage(program.ProgramNumber, featureKey);
                 var description = DescriptionResources.GetDescription(program.ProgramNumber, featureKey);
                 // Value text comes from GetValueDescription for this program and key, not from
                 // ToString.
                 var valueDescription = DescriptionResources.GetValueDescription(program.ProgramNumber, featureKey, license.Value);
-                FeatureViewModel? fvm = new FeatureViewModel(bitmap, description, valueDescription);
-                pfvm.AvailableFeatures.Add(fvm);
+                FeatureViewModel feature = new FeatureViewModel(image, description, valueDescription);
+                programFeatures.AvailableFeatures.Add(feature);
             }
-            AllProgramsLicenses.Add(pfvm);
+            AllProgramsLicenses.Add(programFeatures);
        }
     }
 }
